@@ -26,7 +26,7 @@ namespace VSSpeeder
         {
             var hwnd = dte.MainWindow.HWnd;
             var nativeWindow = new NativeWindow();
-            nativeWindow.AssignHandle(new IntPtr(hwnd));
+            nativeWindow.AssignHandle(hwnd);
             // The control is created off-screen at 1x1. It is used only for its window handle, so
             // Invoke can marshal calls to the thread that created it.
             _routingControl = new Control("VSSpeederRoutingControl", -1000, -1000, 1, 1);
@@ -37,7 +37,7 @@ namespace VSSpeeder
         {
             // Invoke blocks the calling thread until the action has finished on the UI thread.
             // This throws if Initialize has not run.
-            _routingControl.Invoke(new EventHandler(InternalExecuteOnUiThread), new CustomEventArgs() { ToExecute = action, Parameter = parameter });
+            _routingControl.Invoke(new EventHandler(InternalExecuteOnUiThread), new CustomEventArgs() { ToExecute = action, Parameter = parameter }, EventArgs.Empty);
         }
 
         private void InternalExecuteOnUiThread(object sender, EventArgs e)

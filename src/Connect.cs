@@ -7,8 +7,7 @@ using System;
 using DTE = EnvDTE.DTE;
 using vsCommandStatus = EnvDTE.vsCommandStatus;
 using vsCommandStatusTextWanted = EnvDTE.vsCommandStatusTextWanted;
-using vsCommandStyle = EnvDTE.vsCommandStyle;
-using vsMenuItemType = EnvDTE.vsMenuItemType;
+using vsCommandStyle = EnvDTE80.vsCommandStyle;
 using IDTCommandTarget = EnvDTE.IDTCommandTarget;
 using vsCommandExecOption = EnvDTE.vsCommandExecOption;
 using VSSpeeder.Properties;
@@ -19,8 +18,9 @@ namespace VSSpeeder
 {
     
     /// <summary>
-    /// Visual Studio add-in entry point. It hooks the solution build events and supplies the two
-    /// menu commands that switch parallel building on or off and cancel a running parallel build.
+    /// Visual Studio add-in entry point. It hooks the solution build events and supplies the
+    /// menu commands that switch parallel building on or off, cancel a running parallel build and
+    /// open the settings.
     /// </summary>
     public class Connect : IDTExtensibility2, IDTCommandTarget
     {
@@ -89,6 +89,7 @@ namespace VSSpeeder
             {
                 _enableParallelBuilds.Initialize(ApplicationObject, _addInInstance);
                 _cancelParallelBuilds.Initialize(ApplicationObject, _addInInstance);
+                _settings.Initialize(ApplicationObject, _addInInstance);
             }
         }
 
@@ -105,12 +106,23 @@ namespace VSSpeeder
             "Global::Ctrl+Break"
             );
 
+        private readonly CommandWithButton _settings = new CommandWithButton(
+            "Settings",
+            "Parallel Build Settings",
+            "Parallel Build Settings",
+            642,
+            "Debug",
+            "Tools",
+            null
+            );
+
         public void OnDisconnection(ext_DisconnectMode disconnectMode, ref Array custom)
         {
             // Removes the commands and buttons so they do not stay behind in the IDE after the
             // add-in unloads.
             _enableParallelBuilds?.Delete();
             _cancelParallelBuilds?.Delete();
+            _settings?.Delete();
         }
 
         public void OnAddInsUpdate(ref Array custom)
@@ -156,6 +168,9 @@ namespace VSSpeeder
                     else
                         status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
                 }
+
+                if (commandName == "VSSpeeder.Connect.Settings")
+                    status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
             }
         }
 
@@ -177,6 +192,11 @@ namespace VSSpeeder
                     // unsupported.
                     _eventsListener.KillBuild();
                     RefreshMenuCaptions();
+                    handled = true;
+                }
+                if (commandName == "VSSpeeder.Connect.Settings")
+                {
+                    new VSSpeedSettings().ShowDialog();
                     handled = true;
                 }
             }

@@ -34,6 +34,29 @@ namespace VSSpeeder
         private int _totalProjects;
         private bool _allowDefaultOperation;
 
+        public SolutionEventsListener(Connect connect)
+        {
+            _connect = connect;
+            ErrorProvider = new ErrorProvider(this);
+            _outputWindow = _connect.ApplicationObject.ToolWindows.OutputWindow;
+            _buildWindow = _outputWindow.OutputWindowPanes.Item("Build");
+            _reducedBuildWindow = _outputWindow.OutputWindowPanes.Add("Simplified Build");
+            _reroutedCommands = new List<CommandEvents>
+            {
+                RerouteCommand("Debug.Start", _debugCommand_BeforeExecute),
+                RerouteCommand("Debug.StartWithoutDebugging", _startCommand_BeforeExecute),
+                RerouteCommand("Build.CleanSolution", _clean_BeforeExecute)
+            };
+        }
+
+        private CommandEvents RerouteCommand(string commandName, _dispCommandEvents_BeforeExecuteEventHandler handler)
+        {
+            var command = _connect.ApplicationObject.Commands.Item(commandName, -1);
+            var commandEvents = _connect.ApplicationObject.Events.CommandEvents[command.Guid, command.ID];
+            commandEvents.BeforeExecute += handler;
+            return commandEvents;
+        }
+
         private void _debugCommand_BeforeExecute(string Guid, int ID, object CustomIn, object CustomOut, ref bool CancelDefault)
         {
             _commandToRerun = "Debug.Start";
@@ -99,6 +122,11 @@ namespace VSSpeeder
 
         public int UpdateProjectCfg_Done(IVsHierarchy pHierProj, IVsCfg pCfgProj, IVsCfg pCfgSln, uint dwAction, int fSuccess, int fCancel)
         {
+            if (fSuccess == 0 && Settings.Default.StopBuildOnFirstFailure && !_forceStopBuildOperation)
+            {
+                _forceStopBuildOperation = true;
+                _buildWindow.OutputString("Project failed to build. Stopping the build process ...\r\n");
+            }
             return 0;
         }
 
@@ -250,6 +278,8 @@ namespace VSSpeeder
 
         private void StopDesigners()
         {
+            if (Settings.Default.StopDesignersFromMonitoringTheBuild)
+                _connect.ApplicationObject.DTE.Properties["WindowsFormsDesigner", "General"].Item("AutoToolboxPopulate").Value = false;
         }
 
 
@@ -266,6 +296,9 @@ namespace VSSpeeder
 
         private void CalculateAndDisplayBuildTime()
         {
+            _buildStopWatch.Stop();
+            _buildWindow.OutputString(CalculateBuildTime() + "\r\n");
+            SimplifyBuildOutput();
         }
 
         private string CalculateBuildTime()
@@ -349,6 +382,12 @@ namespace VSSpeeder
 
                 // Display errors for the last project
                 DumpProjectDetails(newLines, currentProjectErrors, currentProject + " " + currentProjectColor + " -> " + currentProjectOutputFile);
+
+                _reducedBuildWindow.Clear();
+                foreach (var newLine in newLines)
+                {
+                    _reducedBuildWindow.OutputString(newLine + "\r\n");
+                }
             }
         }
 

@@ -78,13 +78,14 @@ namespace VSSpeeder.Build
                     var fileName = "";
 
                     var lineNo = 0;
+                    var columnNo = 0;
                     if (line.Contains("("))
                     {
                         fileName = line.UpTo("(");
                         // For "a.cs(12,5): error ..." this gives lineNo 12. A non-numeric value
                         // inside the parentheses makes int.Parse throw.
                         lineNo = int.Parse(line.After("(").UpTo(","));
-                        var columnNo = int.Parse(line.After(",").UpTo(")"));
+                        columnNo = int.Parse(line.After(",").UpTo(")"));
                     }
                     else
                     {
@@ -118,6 +119,7 @@ namespace VSSpeeder.Build
                         Description = message,
                         FileName = fileNameToEvaluate,
                         Line = lineNo,
+                        Column = columnNo,
                         TaskIcon = vsTaskIcon.vsTaskIconCompile,
                         TaskPriority = vsTaskPriority.vsTaskPriorityHigh,
                         Project = projectFileName

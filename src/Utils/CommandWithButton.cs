@@ -1,13 +1,14 @@
 using System.Reflection;
+using System;
 using EnvDTE;
+using EnvDTE80;
 using Microsoft.VisualStudio.CommandBars;
 
 namespace VSSpeeder.Utils
 {
     /// <summary>
     /// Describes one add-in command together with the toolbar and menu buttons that show it. The
-    /// buttons stay null until something outside this class assigns them, and every method here
-    /// checks for that.
+    /// buttons stay null until Initialize creates them, and every method here checks for that.
     /// </summary>
     public class CommandWithButton
     {
@@ -41,6 +42,32 @@ namespace VSSpeeder.Utils
             AddToToolbarName = addToToolbarName;
             AddToMenuName = addToMenuName;
             ShortCutKey = shortCutKey;
+        }
+
+        /// <summary>
+        /// Takes the command from the IDE where it persists from an earlier session, else creates
+        /// it, then puts a button for it on the toolbar and in the menu.
+        /// </summary>
+        public void Initialize(DTE2 applicationObject, AddIn addInInstance)
+        {
+            try
+            {
+                Command = applicationObject.Commands.Item(addInInstance.ProgID + "." + Name, -1);
+            }
+            catch (ArgumentException)
+            {
+                object[] contextGuids = new object[] { };
+                Command = ((Commands2)applicationObject.Commands).AddNamedCommand2(addInInstance, Name, Caption, Tooltip, true, FaceId, ref contextGuids,
+                    (int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled,
+                    (int)vsCommandStyle.vsCommandStylePictAndText, vsCommandControlType.vsCommandControlTypeButton);
+                if (ShortCutKey != null)
+                    Command.Bindings = new object[] { ShortCutKey };
+            }
+
+            var commandBars = (CommandBars)applicationObject.CommandBars;
+            ToolbarButton = (CommandBarButton)Command.AddControl(commandBars[AddToToolbarName], 1);
+            var menu = (CommandBarPopup)commandBars["MenuBar"].Controls[AddToMenuName];
+            MenuButton = (CommandBarButton)Command.AddControl(menu.CommandBar, 1);
         }
 
         public void Delete()

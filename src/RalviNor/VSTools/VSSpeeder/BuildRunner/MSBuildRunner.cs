@@ -7,6 +7,8 @@ using EnvDTE;
 using Microsoft.VisualStudio.Shell;
 using VSSpeeder;
 using VSSpeeder.Build;
+using Process = System.Diagnostics.Process;
+using Thread = System.Threading.Thread;
 
 namespace RalviNor.VSTools.VSSpeeder.BuildRunner
 {

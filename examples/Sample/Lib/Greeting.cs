@@ -1,0 +1,7 @@
+namespace Lib
+{
+    public static class Greeting
+    {
+        public static string Text => "Hello";
+    }
+}
