@@ -11,6 +11,18 @@ using Microsoft.VisualStudio.Shell.Interop;
 
 namespace VisualStudio
 {
+    public static class Lookup
+    {
+        /// <summary>The first item that matches; with none, ArgumentException, as in the IDE.</summary>
+        public static T Find<T>(this IEnumerable<T> items, Func<T, bool> match, string missing) where T : class
+        {
+            var item = items.FirstOrDefault(match);
+            if (item == null)
+                throw new ArgumentException(missing);
+            return item;
+        }
+    }
+
     public class Application
     {
         private readonly Ide _ide;
@@ -28,7 +40,7 @@ namespace VisualStudio
         public StatusBarArea StatusBar { get { return _ide.StatusBar; } }
         public CommandTable Commands { get; private set; }
         public EventSet Events { get { return _ide.Events; } }
-        public CommandBarSet CommandBars { get { return _ide.CommandBars; } }
+        public Bar CommandBars { get { return _ide.CommandBars; } }
         public ItemOperationSet ItemOperations { get { return new ItemOperationSet { Ide = _ide }; } }
         public Document ActiveDocument { get { return _ide.ActiveDocument; } }
 
@@ -87,10 +99,7 @@ namespace VisualStudio
 
         public Pane Item(object index)
         {
-            var pane = Panes.FirstOrDefault(p => p.Name == (string)index);
-            if (pane == null)
-                throw new ArgumentException("No output pane " + index);
-            return pane;
+            return Panes.Find(p => p.Name == (string)index, "No output pane " + index);
         }
 
         public Pane Add(string name)
@@ -268,10 +277,7 @@ namespace VisualStudio
 
         public CommandEntry Item(object index, int id)
         {
-            var command = All.FirstOrDefault(c => c.Name == (string)index);
-            if (command == null)
-                throw new ArgumentException("No command " + index);
-            return command;
+            return All.Find(c => c.Name == (string)index, "No command " + index);
         }
 
         public CommandEntry AddNamedCommand2(AddInEntry addInInstance, string name, string buttonText, string tooltip, bool msoButton,
@@ -312,23 +318,10 @@ namespace VisualStudio
         }
     }
 
-    public class CommandBarSet
-    {
-        public readonly List<Bar> Bars = new List<Bar>();
-
-        public Bar this[object index]
-        {
-            get
-            {
-                var bar = Bars.FirstOrDefault(b => b.Name == (string)index);
-                if (bar == null)
-                    throw new ArgumentException("No command bar " + index);
-                return bar;
-            }
-        }
-    }
-
-    /// <summary>A toolbar, the menu bar or a menu: the menu bar's controls are its popups.</summary>
+    /// <summary>
+    /// The command bars, a toolbar, the menu bar or a menu: what the indexer finds by name are the
+    /// command bars' bars, or the menu bar's menus.
+    /// </summary>
     public class Bar
     {
         public Ide Ide;
@@ -341,13 +334,7 @@ namespace VisualStudio
 
         public Bar this[object index]
         {
-            get
-            {
-                var popup = Popups.FirstOrDefault(b => b.Name == (string)index);
-                if (popup == null)
-                    throw new ArgumentException("No menu " + index);
-                return popup;
-            }
+            get { return Popups.Find(b => b.Name == (string)index, "No command bar " + index); }
         }
     }
 

@@ -30,7 +30,7 @@ namespace VisualStudio
         public OutputWindowArea Output { get; private set; }
         public StatusBarArea StatusBar { get; private set; }
         public EventSet Events { get; private set; }
-        public CommandBarSet CommandBars { get; private set; }
+        public Bar CommandBars { get; private set; }
         public Application Application { get; private set; }
         public Document ActiveDocument { get; set; }
         public Dictionary<string, Option> Options { get; private set; }
@@ -50,12 +50,12 @@ namespace VisualStudio
             Output.OutputWindowPanes.Add("Debug");
             StatusBar = new StatusBarArea { Ide = this };
             Events = new EventSet();
-            CommandBars = new CommandBarSet();
+            CommandBars = new Bar { Ide = this, Name = "CommandBars" };
             var menuBar = new Bar { Ide = this, Name = "MenuBar" };
             menuBar.Popups.Add(new Bar { Ide = this, Name = "Build" });
             menuBar.Popups.Add(new Bar { Ide = this, Name = "Tools" });
-            CommandBars.Bars.Add(menuBar);
-            CommandBars.Bars.Add(new Bar { Ide = this, Name = "Debug" });
+            CommandBars.Popups.Add(menuBar);
+            CommandBars.Popups.Add(new Bar { Ide = this, Name = "Debug" });
             Options = new Dictionary<string, Option>();
             const string toolbox = "WindowsFormsDesigner/General/AutoToolboxPopulate";
             Options[toolbox] = new Option { Name = toolbox, Value = true };

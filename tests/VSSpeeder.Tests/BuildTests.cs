@@ -75,7 +75,7 @@ namespace VSSpeeder.Tests
         {
             var ide = _fixture.Ide;
             ide.Run("Build.BuildSolution");
-            System.Threading.Thread.Sleep(1000);
+            System.Threading.Thread.Sleep(500);
             var cancel = _fixture.Run("VSSpeeder.Connect.CancelParallelBuilds");
             Assert.Contains("> VSSpeeder.Connect.CancelParallelBuilds", cancel);
             var pane = ide.Pane("Build").Text;
