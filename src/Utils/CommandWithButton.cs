@@ -1,5 +1,5 @@
-using System.Reflection;
 using System;
+using System.Reflection;
 using EnvDTE;
 using EnvDTE80;
 using Microsoft.VisualStudio.CommandBars;
