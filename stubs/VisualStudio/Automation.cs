@@ -221,9 +221,16 @@ namespace VisualStudio
 
     public class Option
     {
-        public Ide Ide;
-        public string Name;
+        private readonly Ide _ide;
+        private readonly string _name;
         private object _value;
+
+        public Option(Ide ide, string name, object value)
+        {
+            _ide = ide;
+            _name = name;
+            _value = value;
+        }
 
         public object Value
         {
@@ -231,7 +238,7 @@ namespace VisualStudio
             set
             {
                 _value = value;
-                Ide?.Echo("Option " + Name + " = " + value);
+                _ide.Echo("Option " + _name + " = " + value);
             }
         }
     }

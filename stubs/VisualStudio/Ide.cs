@@ -58,8 +58,7 @@ namespace VisualStudio
             CommandBars.Popups.Add(new Bar { Ide = this, Name = "Debug" });
             Options = new Dictionary<string, Option>();
             const string toolbox = "WindowsFormsDesigner/General/AutoToolboxPopulate";
-            Options[toolbox] = new Option { Name = toolbox, Value = true };
-            Options[toolbox].Ide = this;
+            Options[toolbox] = new Option(this, toolbox, true);
             Application = new Application(this);
             ErrorListProvider.Shown.CollectionChanged += (s, e) =>
             {

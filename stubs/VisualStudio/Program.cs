@@ -17,7 +17,6 @@ namespace VisualStudio
                 ide.Run(line.Trim());
                 ide.WaitUntilIdle();
             }
-            ide.WaitUntilIdle();
             ide.Exit();
             return 0;
         }
