@@ -26,7 +26,8 @@ namespace VSSpeeder
     {
         /// <summary>
         /// This is static so that a second OnConnection call, even on a new instance, returns
-        /// early. Without that, the build and solution events would be advised twice.
+        /// early until OnDisconnection. Without that, the build and solution events would be
+        /// advised twice.
         /// </summary>
         private static bool _loaded;
         private SolutionEventsListener _eventsListener;
@@ -44,8 +45,8 @@ namespace VSSpeeder
                                   null);
 
         /// <summary>
-        /// The listener reads this to query the solution's project count. It is set only the first
-        /// time the listener is created.
+        /// The listener reads this to query the solution's project count. It is set each time the
+        /// listener is created.
         /// </summary>
         public Microsoft.VisualStudio.Shell.ServiceProvider VSServiceProvider;
         private AddIn _addInInstance;
@@ -75,8 +76,7 @@ namespace VSSpeeder
                 VSServiceProvider = new ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)application);
 
                 var buildManager = (IVsSolutionBuildManager)VSServiceProvider.GetService(typeof(SVsSolutionBuildManager));
-                // The cookie is kept but never used to unadvise, so the listener stays subscribed
-                // for the life of the process.
+                // OnDisconnection unadvises with the cookies.
                 buildManager.AdviseUpdateSolutionEvents(_eventsListener, out _solutionBuildManagerCookie);
 
                 var solution = (IVsSolution)VSServiceProvider.GetService(typeof(SVsSolution));
@@ -123,6 +123,17 @@ namespace VSSpeeder
             _enableParallelBuilds?.Delete();
             _cancelParallelBuilds?.Delete();
             _settings?.Delete();
+
+            // Unsubscribes the listener and lets a later connection, on this or a new instance,
+            // set up again.
+            if (_eventsListener != null)
+            {
+                ((IVsSolutionBuildManager)VSServiceProvider.GetService(typeof(SVsSolutionBuildManager))).UnadviseUpdateSolutionEvents(_solutionBuildManagerCookie);
+                ((IVsSolution)VSServiceProvider.GetService(typeof(SVsSolution))).UnadviseSolutionEvents(_solutionCookie);
+                _eventsListener.ErrorProvider.Clear();
+                _eventsListener = null;
+                _loaded = false;
+            }
         }
 
         public void OnAddInsUpdate(ref Array custom)

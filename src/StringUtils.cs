@@ -9,7 +9,10 @@ namespace VSSpeeder
         /// </summary>
         public static string Inner(this string value, string start, string end)
         {
-            var s = value.IndexOf(start) + start.Length;
+            var s = value.IndexOf(start);
+            if (s < 0)
+                throw new ArgumentOutOfRangeException("start");
+            s += start.Length;
             var e = value.IndexOf(end, s);
             return value.Substring(s, e - s);
         }

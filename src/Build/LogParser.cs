@@ -79,11 +79,13 @@ namespace VSSpeeder.Build
 
                     var lineNo = 0;
                     var columnNo = 0;
-                    if (line.Contains("("))
+                    // Only a parenthesis before the error token marks a location; one in the message,
+                    // such as "source(s)", does not.
+                    if (line.UpTo(searchToken).Contains("("))
                     {
                         fileName = line.UpTo("(");
                         // For "a.cs(12,5): error ..." this gives lineNo 12. A non-numeric value
-                        // inside the parentheses makes int.Parse throw.
+                        // inside the location's parentheses makes int.Parse throw.
                         lineNo = int.Parse(line.After("(").UpTo(","));
                         columnNo = int.Parse(line.After(",").UpTo(")"));
                     }

@@ -82,8 +82,7 @@ namespace VSSpeeder.Utils
         }
 
         /// <summary>
-        /// Removes every task this provider ever added. The list is not emptied, so later calls try
-        /// those removals again and the list keeps growing across builds.
+        /// Removes every task this provider added since the last call.
         /// </summary>
         public void Clear()
         {
@@ -91,6 +90,7 @@ namespace VSSpeeder.Utils
             {
                 _errorListProvider.Tasks.Remove(task);
             }
+            _registeredTasks.Clear();
         }
 
     }

@@ -278,7 +278,7 @@ namespace VisualStudio
         {
             _ide = ide;
             foreach (var name in new[] { "Build.BuildSolution", "Build.CleanSolution", "Debug.Start", "Debug.StartWithoutDebugging",
-                                         "File.SaveAll", "View.ErrorList", "View.NextError" })
+                                         "File.SaveAll", "Tools.AddinManager", "View.ErrorList", "View.NextError" })
                 All.Add(new CommandEntry { Name = name, Guid = BuiltIn, ID = All.Count + 1 });
         }
 

@@ -36,7 +36,8 @@ namespace VisualStudio
         public Dictionary<string, Option> Options { get; private set; }
         public TextWriter Log { get; set; }
 
-        private IDTExtensibility2 _addIn;
+        private readonly Dictionary<string, AddInEntry> _addIns = new Dictionary<string, AddInEntry>();
+        private string _addInDirectory;
         private volatile bool _building;
         private int _nextError;
         private bool _midLine;
@@ -103,26 +104,48 @@ namespace VisualStudio
         private void Load(string addInDirectory)
         {
             ServiceProvider.GlobalProvider = new ServiceProvider(Dispatch.As<IOleServiceProvider>(Application));
-            foreach (var registration in Directory.GetFiles(addInDirectory, "*.AddIn"))
-            {
-                var addIn = XDocument.Load(registration).Descendants().Where(e => e.Name.LocalName == "Addin").First();
-                Func<string, string> value = name => addIn.Elements().First(e => e.Name.LocalName == name).Value.Trim();
-                var assembly = Assembly.LoadFrom(Path.Combine(addInDirectory, value("Assembly")));
-                var runner = assembly.GetTypes().FirstOrDefault(t => t.Name == "MSBuildRunner");
-                runner?.GetField("MsBuild")?.SetValue(null, MSBuild);
-                var instance = assembly.CreateInstance(value("FullClassName"));
-                _addIn = (IDTExtensibility2)instance;
-                var entry = new AddInEntry { ProgID = value("FullClassName"), Object = instance };
-                Array custom = new object[0];
-                _addIn.OnConnection(Dispatch.As<DTE2>(Application), ext_ConnectMode.ext_cm_AfterStartup, Dispatch.As<AddIn>(entry), ref custom);
-                _addIn.OnStartupComplete(ref custom);
-                Echo("Loaded add-in " + entry.ProgID);
-            }
+            _addInDirectory = addInDirectory;
+            LoadAddIns();
             if (Solution.FullName == "")
                 return;
             Echo("Opened solution " + Solution.FullName);
             foreach (var sink in Solution.SolutionSinks.ToList())
                 sink.OnAfterOpenSolution(null, 0);
+        }
+
+        /// <summary>
+        /// Connects a new instance of each registered add-in; an add-in keeps its one AddIn
+        /// object, whose Object becomes the new instance.
+        /// </summary>
+        private void LoadAddIns()
+        {
+            foreach (var registration in Directory.GetFiles(_addInDirectory, "*.AddIn"))
+            {
+                var addIn = XDocument.Load(registration).Descendants().Where(e => e.Name.LocalName == "Addin").First();
+                Func<string, string> value = name => addIn.Elements().First(e => e.Name.LocalName == name).Value.Trim();
+                var assembly = Assembly.LoadFrom(Path.Combine(_addInDirectory, value("Assembly")));
+                var runner = assembly.GetTypes().FirstOrDefault(t => t.Name == "MSBuildRunner");
+                runner?.GetField("MsBuild")?.SetValue(null, MSBuild);
+                AddInEntry entry;
+                if (!_addIns.TryGetValue(value("FullClassName"), out entry))
+                    _addIns[value("FullClassName")] = entry = new AddInEntry { ProgID = value("FullClassName") };
+                entry.Object = assembly.CreateInstance(value("FullClassName"));
+                Array custom = new object[0];
+                ((IDTExtensibility2)entry.Object).OnConnection(Dispatch.As<DTE2>(Application), ext_ConnectMode.ext_cm_AfterStartup, Dispatch.As<AddIn>(entry), ref custom);
+                ((IDTExtensibility2)entry.Object).OnStartupComplete(ref custom);
+                Echo("Loaded add-in " + entry.ProgID);
+            }
+        }
+
+        private void UnloadAddIns(ext_DisconnectMode mode)
+        {
+            Array custom = new object[0];
+            foreach (var entry in _addIns.Values)
+            {
+                if (mode == ext_DisconnectMode.ext_dm_HostShutdown)
+                    ((IDTExtensibility2)entry.Object).OnBeginShutdown(ref custom);
+                ((IDTExtensibility2)entry.Object).OnDisconnection(mode, ref custom);
+            }
         }
 
         public void OnUi(Action action)
@@ -147,12 +170,7 @@ namespace VisualStudio
         {
             OnUi(() =>
             {
-                Array custom = new object[0];
-                if (_addIn != null)
-                {
-                    _addIn.OnBeginShutdown(ref custom);
-                    _addIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
-                }
+                UnloadAddIns(ext_DisconnectMode.ext_dm_HostShutdown);
                 System.Windows.Forms.Application.ExitThread();
             });
         }
@@ -259,6 +277,11 @@ namespace VisualStudio
                     Echo("Error List: " + ErrorList.Count + " item(s)");
                     foreach (var task in ErrorList)
                         Echo("  " + Describe(task));
+                    break;
+                case "Tools.AddinManager":
+                    // Stands for unchecking the add-ins in the Add-in Manager, then checking them again.
+                    UnloadAddIns(ext_DisconnectMode.ext_dm_UserClosed);
+                    LoadAddIns();
                     break;
                 case "View.NextError":
                     var tasks = ErrorList;

@@ -21,6 +21,8 @@ namespace VisualStudio
         public readonly List<ProjectEntry> Projects = new List<ProjectEntry>();
         public readonly List<IVsSolutionEvents> SolutionSinks = new List<IVsSolutionEvents>();
         public readonly List<IVsUpdateSolutionEvents> UpdateSinks = new List<IVsUpdateSolutionEvents>();
+        private readonly Dictionary<uint, object> _advised = new Dictionary<uint, object>();
+        private uint _lastCookie;
 
         /// <summary>
         /// Reads the projects from the Project lines of a classic-format solution; with no path
@@ -52,14 +54,26 @@ namespace VisualStudio
         public int AdviseSolutionEvents(IVsSolutionEvents pSink, out uint pdwCookie)
         {
             SolutionSinks.Add(pSink);
-            pdwCookie = (uint)SolutionSinks.Count;
+            _advised[pdwCookie = ++_lastCookie] = pSink;
             return 0;
         }
 
         public int AdviseUpdateSolutionEvents(IVsUpdateSolutionEvents pIVsUpdateSolutionEvents, out uint pdwCookie)
         {
             UpdateSinks.Add(pIVsUpdateSolutionEvents);
-            pdwCookie = (uint)UpdateSinks.Count;
+            _advised[pdwCookie = ++_lastCookie] = pIVsUpdateSolutionEvents;
+            return 0;
+        }
+
+        public int UnadviseSolutionEvents(uint dwCookie)
+        {
+            SolutionSinks.Remove(_advised[dwCookie] as IVsSolutionEvents);
+            return 0;
+        }
+
+        public int UnadviseUpdateSolutionEvents(uint dwCookie)
+        {
+            UpdateSinks.Remove(_advised[dwCookie] as IVsUpdateSolutionEvents);
             return 0;
         }
 

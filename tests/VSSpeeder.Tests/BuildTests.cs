@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using RalviNor.VSTools.VSSpeeder.BuildRunner;
 using VSSpeeder.Properties;
 using Xunit;
 
@@ -81,6 +82,24 @@ namespace VSSpeeder.Tests
             var pane = ide.Pane("Build").Text;
             Assert.Contains("Cancel build ...", pane);
             Assert.DoesNotContain(" -> ", pane);
+            Assert.Contains("Build finished.", pane);
+        }
+
+        [Fact]
+        public void Without_msbuild_the_build_fails_in_the_pane_and_finishes()
+        {
+            var msbuild = MSBuildRunner.MsBuild;
+            MSBuildRunner.MsBuild = Path.Combine(_fixture.SampleDirectory, "no-msbuild");
+            try
+            {
+                _fixture.Run("Build.BuildSolution");
+            }
+            finally
+            {
+                MSBuildRunner.MsBuild = msbuild;
+            }
+            var pane = _fixture.Ide.Pane("Build").Text;
+            Assert.Contains("no-msbuild", pane);
             Assert.Contains("Build finished.", pane);
         }
 

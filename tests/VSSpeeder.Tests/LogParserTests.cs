@@ -13,9 +13,10 @@ namespace VSSpeeder.Tests
                 "src/A.cs(12,5): error CS0103: The name 'x' does not exist [/p/App/App.csproj]\r\n" +
                 "src/B.cs(3,17): warning CS0219: The variable 'y' is unused [/p/App/App.csproj]\r\n" +
                 "CSC : error CS2001: Source file missing\r\n" +
+                "/p/App/App.csproj : error NU1101: Unable to find package X. No packages exist with this id in source(s): nuget.org [/p/App.sln]\r\n" +
                 "  Build started\r\n");
 
-            Assert.Equal(3, result.Messages.Count);
+            Assert.Equal(4, result.Messages.Count);
             var error = result.Tasks[0];
             Assert.Equal(TaskErrorCategory.Error, error.TaskErrorCategory);
             Assert.Equal(System.IO.Path.Combine("/p/App", "src/A.cs"), error.FileName);
@@ -32,6 +33,18 @@ namespace VSSpeeder.Tests
             Assert.Equal(0, bare.Line);
             Assert.Equal(string.Empty, bare.FileName);
             Assert.Equal(" Source file missing", bare.Description);
+            // A parenthesis in the message is no location.
+            var restore = result.Tasks[3];
+            Assert.Equal(0, restore.Line);
+            Assert.Equal("/p/App/App.csproj", restore.FileName);
+            Assert.Equal(" Unable to find package X. No packages exist with this id in source(s): nuget.org", restore.Description);
+        }
+
+        [Fact]
+        public void Inner_throws_when_the_start_marker_is_missing()
+        {
+            Assert.Equal("b", "a[b]c".Inner("[", "]"));
+            Assert.Throws<System.ArgumentOutOfRangeException>(() => "a]b".Inner("[", "]"));
         }
 
         [Fact]

@@ -73,8 +73,18 @@ namespace RalviNor.VSTools.VSSpeeder.BuildRunner
                 // Gives MSBuild a moment to start before the log is opened for reading.
                 Thread.Sleep(100);
                 Monitor();
+            } catch(Exception ex)
+            {
+                // A missing MSBuild or an unreadable log ends the build as failed, in the pane,
+                // instead of escaping the pool thread.
+                AsyncController.Instance.ExecuteOnUiThread((value) =>
+                                                               {
+                                                                   BuildWindow.OutputString(ex.Message + "\r\n");
+                                                                   SolutionEventsListener.BuildFinished(true);
+                                                               }, null);
             } finally
             {
+                _buildProcess?.Dispose();
                 _building = false;
             }
         }
@@ -96,7 +106,7 @@ namespace RalviNor.VSTools.VSSpeeder.BuildRunner
                     // earlier true from being lost.
                     hasErrors = ProcessOutputAndDeliver(text) || hasErrors;
 
-                    if (reader.EndOfStream && _buildProcess.HasExited)
+                    if (_buildProcess.HasExited && reader.EndOfStream)
                     {
                         break;
                     }
@@ -116,7 +126,7 @@ namespace RalviNor.VSTools.VSSpeeder.BuildRunner
 
 
         /// <summary>
-        /// Returns true when this chunk contained any error or warning tasks.
+        /// Returns true when this chunk contained any error task; warnings alone do not fail the build.
         /// </summary>
         private bool ProcessOutputAndDeliver(string text)
         {
@@ -135,7 +145,7 @@ namespace RalviNor.VSTools.VSSpeeder.BuildRunner
                                                                SolutionEventsListener.ReportProgress(outputResult.ProcessedProjects);
                                                            }, output);
 
-            return output.Tasks.Count > 0;
+            return output.Tasks.Exists(task => task.TaskErrorCategory == TaskErrorCategory.Error);
         }
 
         private ProcessStartInfo GetProcessStartInfo()
