@@ -126,13 +126,15 @@ namespace VisualStudio
                 var assembly = Assembly.LoadFrom(Path.Combine(_addInDirectory, value("Assembly")));
                 var runner = assembly.GetTypes().FirstOrDefault(t => t.Name == "MSBuildRunner");
                 runner?.GetField("MsBuild")?.SetValue(null, MSBuild);
+                var progId = value("FullClassName");
                 AddInEntry entry;
-                if (!_addIns.TryGetValue(value("FullClassName"), out entry))
-                    _addIns[value("FullClassName")] = entry = new AddInEntry { ProgID = value("FullClassName") };
-                entry.Object = assembly.CreateInstance(value("FullClassName"));
+                if (!_addIns.TryGetValue(progId, out entry))
+                    _addIns[progId] = entry = new AddInEntry { ProgID = progId };
+                var instance = (IDTExtensibility2)assembly.CreateInstance(progId);
+                entry.Object = instance;
                 Array custom = new object[0];
-                ((IDTExtensibility2)entry.Object).OnConnection(Dispatch.As<DTE2>(Application), ext_ConnectMode.ext_cm_AfterStartup, Dispatch.As<AddIn>(entry), ref custom);
-                ((IDTExtensibility2)entry.Object).OnStartupComplete(ref custom);
+                instance.OnConnection(Dispatch.As<DTE2>(Application), ext_ConnectMode.ext_cm_AfterStartup, Dispatch.As<AddIn>(entry), ref custom);
+                instance.OnStartupComplete(ref custom);
                 Echo("Loaded add-in " + entry.ProgID);
             }
         }
@@ -140,11 +142,11 @@ namespace VisualStudio
         private void UnloadAddIns(ext_DisconnectMode mode)
         {
             Array custom = new object[0];
-            foreach (var entry in _addIns.Values)
+            foreach (var instance in _addIns.Values.Select(entry => (IDTExtensibility2)entry.Object))
             {
                 if (mode == ext_DisconnectMode.ext_dm_HostShutdown)
-                    ((IDTExtensibility2)entry.Object).OnBeginShutdown(ref custom);
-                ((IDTExtensibility2)entry.Object).OnDisconnection(mode, ref custom);
+                    instance.OnBeginShutdown(ref custom);
+                instance.OnDisconnection(mode, ref custom);
             }
         }
 
