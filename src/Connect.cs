@@ -4,12 +4,6 @@ using Extensibility;
 using Microsoft.VisualStudio.CommandBars;
 using Microsoft.VisualStudio.Shell.Interop;
 using System;
-using DTE = EnvDTE.DTE;
-using vsCommandStatus = EnvDTE.vsCommandStatus;
-using vsCommandStatusTextWanted = EnvDTE.vsCommandStatusTextWanted;
-using vsCommandStyle = EnvDTE80.vsCommandStyle;
-using IDTCommandTarget = EnvDTE.IDTCommandTarget;
-using vsCommandExecOption = EnvDTE.vsCommandExecOption;
 using VSSpeeder.Properties;
 using Microsoft.VisualStudio.Shell;
 using VSSpeeder.Utils;
@@ -152,7 +146,7 @@ namespace VSSpeeder
         {
             // Only the plain status request is answered. Requests for command text leave the
             // status as the caller passed it.
-            if ((neededText == vsCommandStatusTextWanted.vsCommandStatusTextWantedNone))
+            if (neededText == vsCommandStatusTextWanted.vsCommandStatusTextWantedNone)
             {
                 if (commandName == "VSSpeeder.Connect.EnableParallelBuilds")
                 {
