@@ -9,9 +9,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 using VSSpeeder.Build;
 using VSSpeeder.Properties;
 using VSSpeeder.Utils;
-using Thread = System.Threading.Thread;
 using ThreadPool = System.Threading.ThreadPool;
-using WaitCallback = System.Threading.WaitCallback;
 
 namespace VSSpeeder
 {
@@ -43,9 +41,9 @@ namespace VSSpeeder
             _reducedBuildWindow = _outputWindow.OutputWindowPanes.Add("Simplified Build");
             _reroutedCommands = new List<CommandEvents>
             {
-                RerouteCommand("Debug.Start", _debugCommand_BeforeExecute),
-                RerouteCommand("Debug.StartWithoutDebugging", _startCommand_BeforeExecute),
-                RerouteCommand("Build.CleanSolution", _clean_BeforeExecute)
+                RerouteCommand("Debug.Start", DebugStart_BeforeExecute),
+                RerouteCommand("Debug.StartWithoutDebugging", StartWithoutDebugging_BeforeExecute),
+                RerouteCommand("Build.CleanSolution", CleanSolution_BeforeExecute)
             };
         }
 
@@ -57,17 +55,17 @@ namespace VSSpeeder
             return commandEvents;
         }
 
-        private void _debugCommand_BeforeExecute(string Guid, int ID, object CustomIn, object CustomOut, ref bool CancelDefault)
+        private void DebugStart_BeforeExecute(string Guid, int ID, object CustomIn, object CustomOut, ref bool CancelDefault)
         {
             _commandToRerun = "Debug.Start";
         }
 
-        private void _startCommand_BeforeExecute(string Guid, int ID, object CustomIn, object CustomOut, ref bool CancelDefault)
+        private void StartWithoutDebugging_BeforeExecute(string Guid, int ID, object CustomIn, object CustomOut, ref bool CancelDefault)
         {
             _commandToRerun = "Debug.StartWithoutDebugging";
         }
 
-        private void _clean_BeforeExecute(string Guid, int ID, object CustomIn, object CustomOut, ref bool CancelDefault)
+        private void CleanSolution_BeforeExecute(string Guid, int ID, object CustomIn, object CustomOut, ref bool CancelDefault)
         {
             _allowDefaultOperation = true;
         }
@@ -93,8 +91,7 @@ namespace VSSpeeder
                 {
                     object prop;
                     solution.GetProperty((int) __VSPROPID.VSPROPID_ProjectCount, out prop);
-                    var value = (int) prop;
-                    return value;
+                    return (int) prop;
                 }
 
                 return 0;
@@ -160,7 +157,7 @@ namespace VSSpeeder
             }
 
             ErrorProvider.Clear();
-            if (Properties.Settings.Default.ForceParallelBuilds)
+            if (Settings.Default.ForceParallelBuilds)
             {
                 // Files are saved first because the external build reads from disk, not from the
                 // open editors.
@@ -330,7 +327,7 @@ namespace VSSpeeder
 
                 var buildStopped = false;
                 var currentProject = string.Empty;
-                var currentProjectColor = string.Empty;
+                var currentProjectStatus = string.Empty;
                 var currentProjectOutputFile = string.Empty;
                 foreach (var buildLine in originalLines)
                 {
@@ -356,21 +353,21 @@ namespace VSSpeeder
                             {
                                 if (buildStopped)
                                 {
-                                    currentProjectColor = "- Build Stopped";
+                                    currentProjectStatus = "- Build Stopped";
                                 }
-                                DumpProjectDetails(newLines, currentProjectErrors, currentProject + " " + currentProjectColor + " -> " + currentProjectOutputFile);
+                                DumpProjectDetails(newLines, currentProjectErrors, currentProject + " " + currentProjectStatus + " -> " + currentProjectOutputFile);
                             }
 
                             // Takes the project name, for example "------ Build started: Project:
                             // Foo, Configuration: Debug" gives "Foo".
                             currentProject = trimLine.After("Project: ").UpTo(",");
                             currentProjectOutputFile = string.Empty;
-                            currentProjectColor = string.Empty;
+                            currentProjectStatus = string.Empty;
                         }
 
                         if (trimLine.StartsWith("Compile complete -- "))
                         {
-                            currentProjectColor = trimLine.After("Compile complete -- ");
+                            currentProjectStatus = trimLine.After("Compile complete -- ");
                         }
 
                         if (!string.IsNullOrEmpty(currentProject) && trimLine.Contains(currentProject + " -> "))
@@ -381,7 +378,7 @@ namespace VSSpeeder
                 }
 
                 // Display errors for the last project
-                DumpProjectDetails(newLines, currentProjectErrors, currentProject + " " + currentProjectColor + " -> " + currentProjectOutputFile);
+                DumpProjectDetails(newLines, currentProjectErrors, currentProject + " " + currentProjectStatus + " -> " + currentProjectOutputFile);
 
                 _reducedBuildWindow.Clear();
                 foreach (var newLine in newLines)
@@ -395,16 +392,16 @@ namespace VSSpeeder
         /// Writes a header line, the errors and a blank separator. It then clears the error list,
         /// which the caller reuses for the next project.
         /// </summary>
-        private static void DumpProjectDetails(List<string> newLines, List<string> currentProjectLines, string currentProject)
+        private static void DumpProjectDetails(List<string> newLines, List<string> currentProjectErrors, string projectSummary)
         {
-            newLines.Add(">>> " + currentProject);
-            foreach (var currentProjectError in currentProjectLines)
+            newLines.Add(">>> " + projectSummary);
+            foreach (var currentProjectError in currentProjectErrors)
             {
                 newLines.Add(currentProjectError);
             }
 
             newLines.Add("");
-            currentProjectLines.Clear();
+            currentProjectErrors.Clear();
         }
 
         public void BuildFinished(bool hasErrors)
