@@ -47,11 +47,9 @@ namespace VSSpeeder.Build
             if (string.IsNullOrEmpty(text))
                 return outputResult;
             
-            string processedText = text;
+            var lines = text.Split(new char[] { '\n' });
 
-            var processedTextArray = processedText.Split(new char[] { '\n' });
-
-            foreach (var currentLine in processedTextArray)
+            foreach (var currentLine in lines)
             {
                 var line = currentLine.TrimEnd();
                 
