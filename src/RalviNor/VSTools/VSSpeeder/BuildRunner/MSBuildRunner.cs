@@ -156,7 +156,6 @@ namespace RalviNor.VSTools.VSSpeeder.BuildRunner
             info.CreateNoWindow = true;
             info.UseShellExecute = false;
             info.RedirectStandardInput = true;
-            info.RedirectStandardInput = true;
             info.RedirectStandardOutput = true;
             return info;
         }
