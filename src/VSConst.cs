@@ -23,9 +23,6 @@ namespace VSSpeeder
         /// GUID for VC project
         /// </summary>
         public static readonly Guid VcProjectGuid = new Guid("{8BC9CEB8-8B4A-11D0-8D11-00A0C91BC942}");
-        /// <summary>
-        /// No comment labels this GUID. It should be kept as it stands.
-        /// </summary>
         public static readonly Guid SampleLanguageProjectGuid = new Guid("{B6207E59-9758-4e9c-8AE3-AE4FACF71C82}");
     }
 }
