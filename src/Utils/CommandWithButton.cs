@@ -33,10 +33,10 @@ namespace VSSpeeder.Utils
             get; private set;
         }
 
-        public CommandWithButton(string name, string text, string tooltip, int faceId, string addToToolbarName, string addToMenuName, string shortCutKey)
+        public CommandWithButton(string name, string caption, string tooltip, int faceId, string addToToolbarName, string addToMenuName, string shortCutKey)
         {
             Name = name;
-            Caption = text;
+            Caption = caption;
             Tooltip = tooltip;
             FaceId = faceId;
             AddToToolbarName = addToToolbarName;
